@@ -1,12 +1,28 @@
 // The host's part: what BepInEx and the game do for the plugin. BepInEx loads it; the game then
 // plays two rounds, each with a meltdown, the ship leaving and the score screen.
 using System;
+using BepInEx;
+using BepInEx.Bootstrap;
 using LethalCompanyL4D;
+using LethalConfig;
+using LethalConfig.ConfigItems;
 using UnityEngine;
 
 string meltdownName = args.Length > 0 ? args[0] : "MeltdownHandler";
 
+// LethalConfig is installed: BepInEx has loaded it before this plugin.
+Chainloader.PluginInfos["ainavt.lethalconfig"] = new PluginInfo();
 new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+
+foreach (BaseConfigItem item in LethalConfigManager.Items)
+{
+    Console.WriteLine(item switch
+    {
+        FloatSliderConfigItem slider => $">> menu: slider, value {slider.Entry.Value}, range {slider.Options.Min} - {slider.Options.Max}",
+        BoolCheckBoxConfigItem checkBox => $">> menu: checkbox, value {checkBox.Entry.Value}",
+        _ => $">> menu: {item.GetType().Name}",
+    });
+}
 
 GameObject game = new GameObject("Game");
 RoundManager roundManager = game.AddComponent<RoundManager>();

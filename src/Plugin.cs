@@ -62,7 +62,7 @@ namespace LethalCompanyL4D
             }
 
             // 2. Initialize LethalConfig UI if present
-            if (AppDomain.CurrentDomain.ToString().Contains("LethalConfig"))
+            if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("ainavt.lethalconfig"))
             {
                 Log.LogInfo("LethalConfig domain detected, initializing menu layout...");
                 SetupLethalConfig();

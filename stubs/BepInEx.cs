@@ -32,6 +32,8 @@ namespace BepInEx
         public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }
     }
 
+    public class PluginInfo { }
+
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         protected ManualLogSource Logger { get; }
@@ -44,6 +46,15 @@ namespace BepInEx
             // BepInEx keeps each plugin's settings in BepInEx/config/<GUID>.cfg in the game folder.
             Config = new ConfigFile(Path.Combine("BepInEx", "config", info.GUID + ".cfg"));
         }
+    }
+}
+
+namespace BepInEx.Bootstrap
+{
+    public static class Chainloader
+    {
+        // The plugins that BepInEx has loaded, keyed by GUID.
+        public static readonly Dictionary<string, PluginInfo> PluginInfos = new Dictionary<string, PluginInfo>();
     }
 }
 

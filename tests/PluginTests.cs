@@ -1,7 +1,11 @@
 using System;
 using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
 using HarmonyLib;
 using LethalCompanyL4D;
+using LethalConfig;
+using LethalConfig.ConfigItems;
 using UnityEngine;
 using Xunit;
 
@@ -31,6 +35,8 @@ public class PluginTests : IDisposable
     public void Dispose()
     {
         Console.SetOut(console);
+        Chainloader.PluginInfos.Clear();
+        LethalConfigManager.Items.Clear();
         new Harmony("ObnevexL4DMeltdown").UnpatchAll("ObnevexL4DMeltdown");
         foreach (string name in new[] { "Game", "BepInEx_Manager", "L4DCustomAudio", "MeltdownHandler" })
             if (GameObject.Find(name) is GameObject live) UnityEngine.Object.Destroy(live);
@@ -155,6 +161,33 @@ public class PluginTests : IDisposable
         Assert.False(Plugin.MeltdownActive);
 
         roundManager.Update();
+        Assert.True(Music().isPlaying);
+    }
+
+    [Fact]
+    public void InstalledLethalConfigGetsVolumeSliderAndLoopCheckBox()
+    {
+        Chainloader.PluginInfos["ainavt.lethalconfig"] = new PluginInfo();
+        LoadPlugin();
+
+        Assert.Collection(LethalConfigManager.Items,
+            item =>
+            {
+                FloatSliderConfigItem slider = Assert.IsType<FloatSliderConfigItem>(item);
+                Assert.Same(Plugin.MusicVolume, slider.Entry);
+                Assert.Equal((0f, 1f), (slider.Options.Min, slider.Options.Max));
+            },
+            item => Assert.Same(Plugin.LoopMusic, Assert.IsType<BoolCheckBoxConfigItem>(item).Entry));
+    }
+
+    [Fact]
+    public void WithoutLethalConfigNoMenuButTheMusicStillPlays()
+    {
+        LoadPlugin();
+        Meltdown();
+
+        Assert.Empty(LethalConfigManager.Items);
+        Assert.Equal(L4D2, Music().clip.name);
         Assert.True(Music().isPlaying);
     }
 }
