@@ -64,7 +64,7 @@ namespace LethalCompanyL4D
             // 2. Initialize LethalConfig UI if present
             if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("ainavt.lethalconfig"))
             {
-                Log.LogInfo("LethalConfig domain detected, initializing menu layout...");
+                Log.LogInfo("LethalConfig detected, initializing menu layout...");
                 SetupLethalConfig();
             }
 
