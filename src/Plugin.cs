@@ -210,21 +210,21 @@ namespace LethalCompanyL4D
                 }
 
                 // Try the common object names of the meltdown handler
-                GameObject meltdownForce = GameObject.Find("MeltdownHandler") ??
-                                           GameObject.Find("FacilityMeltdownLogic") ??
-                                           GameObject.Find("MeltdownHandler(Clone)");
+                GameObject meltdownObject = GameObject.Find("MeltdownHandler") ??
+                                            GameObject.Find("FacilityMeltdownLogic") ??
+                                            GameObject.Find("MeltdownHandler(Clone)");
 
                 // Monitor context telemetry
-                if (shouldLog && meltdownForce == null)
+                if (shouldLog && meltdownObject == null)
                 {
                     Plugin.Log.LogInfo($"Scanner active: Waiting for facility disaster sequence objects to spawn...");
                 }
 
                 // GameObject.Find runs up to three times every frame until one of these names
                 // exists and is active, since Find skips inactive objects.
-                if (meltdownForce != null)
+                if (meltdownObject != null)
                 {
-                    Plugin.Log.LogInfo($"DISASTER FOUND! Detected active object mapping signature: '{meltdownForce.name}'");
+                    Plugin.Log.LogInfo($"DISASTER FOUND! Detected active object mapping signature: '{meltdownObject.name}'");
                     AudioClip clipToPlay = Plugin.GetSelectedClip();
                     
                     // Returning before MeltdownActive is set means the search repeats on every
