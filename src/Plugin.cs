@@ -128,15 +128,13 @@ namespace LethalCompanyL4D
                     ((DownloadHandlerAudioClip)www.downloadHandler).streamAudio = true;
                     www.SendWebRequest();
 
-                    int timeoutCounter = 0;
+                    var timeoutClock = System.Diagnostics.Stopwatch.StartNew();
                     while (!www.isDone)
                     {
-                        timeoutCounter++;
-                        // The loop blocks the main thread polling isDone; the bound is an
-                        // iteration count, not elapsed time, so how long it waits depends on CPU
-                        // speed. Hitting it returns null, which the meltdown patch treats as an
+                        // The loop blocks the main thread polling isDone for at most 10 seconds.
+                        // Hitting that bound returns null, which the meltdown patch treats as an
                         // aborted playback.
-                        if (timeoutCounter > 500000)
+                        if (timeoutClock.Elapsed.TotalSeconds > 10)
                         {
                             Log.LogError($"TIMEOUT ERROR: File sync load hung up on decoding: {filename}!");
                             return null;
